@@ -1,0 +1,11 @@
+using System.Reflection;
+
+namespace TELTATRO.ServiceInfrastructure;
+
+public class AboutMe
+{
+    /// <summary>
+    /// The assembly that defines AboutMe, found through its type.
+    /// </summary>
+    public static Assembly Assembly => typeof(AboutMe).GetTypeInfo().Assembly;
+}
