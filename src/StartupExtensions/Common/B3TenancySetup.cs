@@ -1,3 +1,4 @@
+using TELTATRO.Common;
 using TELTATRO.Common.Configuration;
 using TELTATRO.Common.Logging;
 using TELTATRO.Common.Tenancy;
