@@ -147,6 +147,9 @@ namespace TELTATRO.ServiceInfrastructure.Security
         public static void AddBearerTokenAndAPIKeyAuthentication(this IServiceCollection services, IAPIKeyConfig config, IBasicAuthConfiguration authConfiguration, BearerTokenValidationParameters? bearerTokenValidationParameters = null)
         {
             services.AddAuthentication(CombinedAuthSchemes)
+                // The default scheme forwards to APIKey when the request carries the header, else to Bearer.
+                .AddPolicyScheme(CombinedAuthSchemes, CombinedAuthSchemes, options => options.ForwardDefaultSelector = context =>
+                    context.Request.Headers.ContainsKey(AuthConstants.APIKeyHeaderName) ? APIKeyScheme : JwtBearerDefaults.AuthenticationScheme)
                 .AddJwtBearer(options =>
                 {
                     options.Authority = authConfiguration.Authority!;
