@@ -124,6 +124,16 @@ public class AuthTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Bearer_token_validation_parameters_given_by_the_caller_are_used_over_the_settings()
+    {
+        var settings = BearerSettings();
+        settings["BearerTokenValidationParametersConfiguration:IssuerSymmetricSigningKey"] = "another-signing-key-of-32-bytes-or-more";
+        var app = await Start(settings, b => b.SetupCommonApplicationAuth(_logger, new BearerTokenValidationParameters { ValidateIssuer = false, IssuerSigningKey = SecurityKey }));
+
+        Assert.Equal(HttpStatusCode.OK, await Status(app, "/default", token: Token()));
+    }
+
+    [Fact]
     public async Task The_API_key_handler_names_a_named_key_not_the_legacy_one_and_ignores_wrong_empty_missing_and_blank_named_keys()
     {
         var app = await Start(BearerSettings());

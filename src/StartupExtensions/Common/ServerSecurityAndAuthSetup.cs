@@ -78,7 +78,7 @@ public static class ServerSecurityAndAuthSetup
         else
         {
             BearerTokenValidationParametersConfiguration? bearerTokenValidationParametersConfiguration = builder.Configuration.GetSection("BearerTokenValidationParametersConfiguration").Get<BearerTokenValidationParametersConfiguration>();
-            AddAuth(builder.Services, authConfiguration, serviceConfiguration, bearerTokenValidationParametersConfiguration, namedApiKeys);
+            AddAuth(builder.Services, authConfiguration, serviceConfiguration, bearerTokenValidationParametersConfiguration, namedApiKeys, bearerTokenValidationParameters);
         }
 
         builder.Services.AddCors(o =>
@@ -146,9 +146,9 @@ public static class ServerSecurityAndAuthSetup
     private static void AddAuth(this IServiceCollection serviceCollection,
                                             IBasicAuthConfiguration authConfiguration,
                                             IServiceConfiguration serviceConfiguration,
-                                            BearerTokenValidationParametersConfiguration? bearerTokenValidationParametersConfiguration, List<NamedAPIKey> namedKeys)
+                                            BearerTokenValidationParametersConfiguration? bearerTokenValidationParametersConfiguration, List<NamedAPIKey> namedKeys, BearerTokenValidationParameters? givenBearerTokenValidationParameters)
     {
-        BearerTokenValidationParameters bearerTokenValidationParameters = new BearerTokenValidationParameters
+        BearerTokenValidationParameters bearerTokenValidationParameters = givenBearerTokenValidationParameters ?? new BearerTokenValidationParameters
         {
             ValidateIssuer = bearerTokenValidationParametersConfiguration?.ValidateIssuer ?? false,
             IssuerSigningKey = bearerTokenValidationParametersConfiguration != null && !bearerTokenValidationParametersConfiguration.IssuerSymmetricSigningKey.IsNullOrEmpty()
