@@ -20,14 +20,13 @@ public class FilterProbeController : ControllerBase
     public string Get() => "ok";
 }
 
-public class AuthTests : IAsyncLifetime
+public class AuthTests : WebApplicationTests
 {
     private const string SigningKey = "test-symmetric-signing-key-of-32-bytes-or-more";
     private const string LegacyKey = "legacy-key";
     private const string NamedKey = "named-key";
     private static readonly SymmetricSecurityKey SecurityKey = new(Encoding.UTF8.GetBytes(SigningKey));
     private readonly RecordingErrorLogger _logger = new();
-    private readonly List<WebApplication> _apps = [];
 
     private sealed record KeyConfig(string APIKey, bool DisableAuthorizationRequirement) : IAPIKeyConfig;
 
@@ -66,8 +65,7 @@ public class AuthTests : IAsyncLifetime
         {
             builder.Services.AddControllers(o => o.Filters.AddAPIKeyAuthorizationFilter()).AddApplicationPart(typeof(AuthTests).Assembly);
         }
-        var app = builder.Build();
-        _apps.Add(app);
+        var app = Track(builder.Build());
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapGet("/default", (ClaimsPrincipal user) => user.GetAPIKeyName() ?? user.Identity!.Name ?? "unnamed").RequireAuthorization();
@@ -98,16 +96,6 @@ public class AuthTests : IAsyncLifetime
 
     private static async Task<HttpStatusCode> Status(WebApplication app, string path, string? apiKey = null, string? token = null) =>
         (await Get(app, path, apiKey, token)).Item1;
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    public async Task DisposeAsync()
-    {
-        foreach (var app in _apps)
-        {
-            await app.DisposeAsync();
-        }
-    }
 
     [Fact]
     public async Task Bearer_and_API_key_auth_takes_a_signed_token_or_a_key_and_checks_scopes_roles_and_the_key_policy()

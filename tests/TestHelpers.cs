@@ -58,3 +58,27 @@ internal static class TempFolder
         return path;
     }
 }
+
+/// <summary>
+/// Disposes the web applications a test started.
+/// </summary>
+public abstract class WebApplicationTests : IAsyncLifetime
+{
+    private readonly List<WebApplication> _apps = [];
+
+    protected WebApplication Track(WebApplication app)
+    {
+        _apps.Add(app);
+        return app;
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        foreach (var app in _apps)
+        {
+            await app.DisposeAsync();
+        }
+    }
+}

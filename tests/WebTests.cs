@@ -10,10 +10,9 @@ using TELTATRO.ServiceInfrastructure.StartupExtensions.Common;
 
 namespace TELTATRO.ServiceInfrastructure.Tests;
 
-public class WebTests : IAsyncLifetime
+public class WebTests : WebApplicationTests
 {
     private readonly RecordingErrorLogger _logger = new();
-    private readonly List<WebApplication> _apps = [];
 
     private sealed record Probe(string Name, string? Missing);
 
@@ -26,21 +25,10 @@ public class WebTests : IAsyncLifetime
 
     private async Task<WebApplication> Start(WebApplicationBuilder builder, Action<WebApplication> map)
     {
-        var app = builder.Build();
-        _apps.Add(app);
+        var app = Track(builder.Build());
         map(app);
         await app.StartAsync();
         return app;
-    }
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    public async Task DisposeAsync()
-    {
-        foreach (var app in _apps)
-        {
-            await app.DisposeAsync();
-        }
     }
 
     [Fact]
