@@ -28,12 +28,12 @@ ITenantCatalog catalog = await builder.SetupTenancy(
         StartupRetryTimeout = TimeSpan.FromSeconds(10),
         StartupRetryInterval = TimeSpan.FromSeconds(2)
     },
-    (services, tenantCatalog) => registrar!.EnsureRegistered(tenantCatalog.AllTenants.Values.Select(t => t.Code)));
+    (services, tenantCatalog) => registrar!.EnsureRegistered(tenantCatalog.AllTenants.Keys));
 registrar = new TenantSubscriptionRegistrar(
     catalog,
     code => errorLogger.AddToSystemLog($"Subscribers registered for tenant '{code}'."),
     errorLogger);
-await registrar.EnsureRegistered(catalog.AllTenants.Values.Select(t => t.Code));
+await registrar.EnsureRegistered(catalog.AllTenants.Keys);
 builder.Services.AddScoped<IUserSessionState, UserSessionState>();
 
 var app = builder.Build();
@@ -44,7 +44,7 @@ app.UseAuthorization();
 app.MapScalarOpenApiDocs();
 
 app.MapGet("/tenants", (ITenantCatalog tenants, ClaimsPrincipal user) =>
-    new { Tenants = tenants.AllTenants.Values.Select(t => t.Code), APIKeyName = user.GetAPIKeyName() })
+    new { Tenants = tenants.AllTenants.Keys, APIKeyName = user.GetAPIKeyName() })
     .RequireAuthorization();
 app.MapGet("/tenants/{code}", async (string code, ITenantCatalog tenants) =>
 {
