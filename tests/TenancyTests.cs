@@ -113,7 +113,7 @@ public class TenancyTests
         {
             CacheStrategy = TenancyCacheStrategy.FileSystem,
             CacheFilePath = cacheFile,
-            StartupRetryTimeout = TimeSpan.FromMilliseconds(500),
+            StartupRetryTimeout = TimeSpan.FromSeconds(2),
             StartupRetryInterval = TimeSpan.FromMilliseconds(100)
         };
 
