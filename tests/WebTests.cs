@@ -49,7 +49,7 @@ public class WebTests : WebApplicationTests
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("application/problem+json", response.Content.Headers.ContentType!.MediaType);
         Assert.Equal(209715200L, app.Services.GetRequiredService<IOptions<FormOptions>>().Value.MultipartBodyLengthLimit);
-        Assert.Equal(long.MaxValue, app.Services.GetRequiredService<IOptions<KestrelServerOptions>>().Value.Limits.MaxRequestBodySize);
+        Assert.Equal(209715200L, app.Services.GetRequiredService<IOptions<KestrelServerOptions>>().Value.Limits.MaxRequestBodySize);
         Assert.True(app.Services.GetRequiredService<IOptions<CookiePolicyOptions>>().Value.CheckConsentNeeded!(new DefaultHttpContext()));
 
         var noConsent = Builder();
@@ -118,7 +118,7 @@ public class WebTests : WebApplicationTests
             using HttpRequestMessage request = new(HttpMethod.Get, "/api-docs/");
             request.Headers.Add(header, value);
             using var response = await client.SendAsync(request);
-            Assert.Contains("\"url\":\"https://localhost/orders\"", await response.Content.ReadAsStringAsync());
+            Assert.Contains("\"url\":\"http://localhost/orders\"", await response.Content.ReadAsStringAsync());
         }
     }
 

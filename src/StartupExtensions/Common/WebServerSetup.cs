@@ -57,7 +57,7 @@ namespace TELTATRO.ServiceInfrastructure.StartupExtensions.Common
                 });
                 builder.WebHost.ConfigureKestrel(serverOptions =>
                 {
-                    serverOptions.Limits.MaxRequestBodySize = long.MaxValue; // if don't set default value is: 30 MB
+                    serverOptions.Limits.MaxRequestBodySize = 209715200L; // if don't set default value is: 30 MB
                 });
             }
             if (shouldRequireCookieConsent)
@@ -151,7 +151,7 @@ return Task.CompletedTask;
                 // accessible at the api-docs end point
                 app.MapScalarApiReference(apiDocsPath, (options, context) =>
                 {
-                    var scheme = "https";
+                    var scheme = context.Request.Scheme;
                     var hostName = context.Request.Host.ToString();
 
                     string? additionalPath = string.Empty;
