@@ -120,7 +120,7 @@ public static class ApplicationConfigurationSetup {
 
         // Subtraction ignores DateTime.Kind, so the parsed value is treated as UTC. For example,
         // 10:00 parsed with UtcNow at 12:00 prints "2 hours ago".
-        if (DateTime.TryParse(buildDateString, out DateTime buildDate)) {
+        if (DateTime.TryParse(buildDateString, null, DateTimeStyles.AdjustToUniversal, out DateTime buildDate)) {
             TimeSpan age = DateTime.UtcNow - buildDate;
             Console.Write($" - that was {age.Humanize()} ago!");
         }
