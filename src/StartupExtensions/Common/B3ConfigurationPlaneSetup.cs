@@ -5,7 +5,7 @@ using TELTATRO.ServiceInfrastructure.Configuration;
 namespace TELTATRO.ServiceInfrastructure.StartupExtensions.Common;
 
 /// <summary>
-/// Startup wiring for the opt-in central configuration plane (SortCode 5.1.d).
+/// Startup wiring for the opt-in central configuration plane.
 /// Call after the normal configuration setup, before <c>builder.Build()</c>.
 /// </summary>
 public static class B3ConfigurationPlaneSetup

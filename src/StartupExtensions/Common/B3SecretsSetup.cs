@@ -9,7 +9,7 @@ using Microsoft.Extensions.Configuration;
 namespace TELTATRO.ServiceInfrastructure.StartupExtensions.Common;
 
 /// <summary>
-/// Startup wiring to resolve secret references (SortCode 5.1.d (j)) before the app builds.
+/// Startup wiring to resolve secret references before the app builds.
 /// Call between the normal configuration setup and <c>builder.Build()</c> so resolved secrets
 /// are bound by <c>AddB3SecurityServices</c> and the DB-key-provider validation.
 /// </summary>
