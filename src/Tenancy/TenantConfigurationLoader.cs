@@ -119,7 +119,7 @@ namespace TELTATRO.ServiceInfrastructure.Tenancy
                 // ReSharper disable once ConditionIsAlwaysTrueOrFalse
                 var filtered = string.IsNullOrWhiteSpace(tenantClientConfiguration?.ApplicationTenantArea)
                                    ? "" : $"  ** filtered on '{tenantClientConfiguration.ApplicationTenantArea}' and '{areaFilter}' **";
-                var commandResponserv = $"Got {filteredTenants.Length} tenants from {tenantArrays.DataSource}: {tenantsToLoad}  {filtered}";
+                var commandResponseRemote = $"Got {filteredTenants.Length} tenants from {tenantArrays.DataSource}: {tenantsToLoad}  {filtered}";
 
                 // Configuration tenants are appended after the remote ones, and codes are not
                 // checked for duplicates.
@@ -184,7 +184,7 @@ namespace TELTATRO.ServiceInfrastructure.Tenancy
 
                 return new CommandResponse
                 {
-                    Message = commandResponserv + " " + commandResponseConfig.Message,
+                    Message = commandResponseRemote + " " + commandResponseConfig.Message,
                     WasSuccessful = tenantCatalog.AllTenants.Any()
                 };
             }
@@ -273,20 +273,20 @@ namespace TELTATRO.ServiceInfrastructure.Tenancy
                 _eventLogger.AddToSystemLog($"GetTenantsFromConfiguration(): no valid tenant configuration section found.  No tenants loaded from configuration.", LogMetaData.None);
                 return Array.Empty<Tenant>();
             }
-            var configTenansSettings = configuration.GetSection(configurationSectionName);
-            var tenantCount = configTenansSettings.GetChildren().Count();
+            var configTenantsSettings = configuration.GetSection(configurationSectionName);
+            var tenantCount = configTenantsSettings.GetChildren().Count();
             // Children are looked up by index ("0", "1", ...), which matches array-style keys.
             // Every tenant must have a DataStoreConfigurations section, or the whole section is
             // rejected.
             for (var i = 0; i < tenantCount; i++)
             {
-                var dsSection = configTenansSettings.GetSection(i.ToString()).GetSection(nameof(Tenant.DataStoreConfigurations));
+                var dsSection = configTenantsSettings.GetSection(i.ToString()).GetSection(nameof(Tenant.DataStoreConfigurations));
                 if (! dsSection.Exists())
                 {
                     throw new MalformedTenantConfigurationException("DataStoreConfigurations element was not found in tenant configuration");
                 }
             }
-            var tenants = configTenansSettings.Get<Tenant[]>();
+            var tenants = configTenantsSettings.Get<Tenant[]>();
             return tenants ?? Array.Empty<Tenant>();
         }
 
