@@ -128,11 +128,11 @@ namespace TELTATRO.ServiceInfrastructure.Tenancy
                 // Success means the catalog holds at least one tenant from either source.
                 if (tenantCatalog.AllTenants.Any())
                 {
-                    var tenantInfo = ((ITenantCatalog)tenantCatalog).AllTenants.Values.Select(x => x.Code);
+                    var tenantInfo = tenantCatalog.AllTenants.Values.Select(x => x.Code);
                     var tenants = string.Join(',', tenantInfo);
                     _eventLogger.AddToSystemLog($"Found Tenants: {tenants} (TriggeredBy={triggeredBy})", LogMetaData.None);
 
-                    var dataStoreNames = ((ITenantCatalog)tenantCatalog).AllTenants.Values
+                    var dataStoreNames = tenantCatalog.AllTenants.Values
                         .Where(x => x.DataStoreConfigurations != null).SelectMany(x => x.DataStoreConfigurations.Values.Select(y => y.Name));
                     var dataStoreNamesStr = string.Join(',', dataStoreNames);
                     _eventLogger.AddToSystemLog("Found Data Stores: " + dataStoreNamesStr, LogMetaData.None);
